@@ -111,5 +111,77 @@ namespace SyreTec
             Assert.Equal(new[] { "Force update", "Change key", "Run on startup", "Exit" }, menu.OfType<ToolStripMenuItem>().Select(item => item.Text));
             Assert.IsType<ToolStripSeparator>(menu[3]);
         }
+
+        [Fact]
+        public void FirstStartStoresAndSendsEnteredKeyAndRunsOnStartup()
+        {
+            Registry.CurrentUser.DeleteSubKey("SyreTec", false);
+            Registry.CurrentUser.OpenSubKey(mRun, true).DeleteValue("SyreTec", false);
+
+            Answer("first-key", () => new TrackerAppContext());
+
+            Assert.Equal("first-key", Stored("SyreTec", "Key"));
+            Assert.Equal("first-key", Sent()); // the entry's update
+            Assert.Equal("first-key", Sent()); // the timer's first
+            Assert.Equal(Application.ExecutablePath, Stored(mRun, "SyreTec"));
+        }
+
+        [Fact]
+        public void ForceUpdateSendsStoredKey()
+        {
+            Menu(Start("force-key"))[0].PerformClick();
+
+            Assert.Equal("force-key", Sent());
+        }
+
+        [Fact]
+        public void ChangeKeyStoresAndSendsNewKeyButIgnoresEmptyEntry()
+        {
+            ToolStripItem change = Menu(Start("old-key"))[1];
+
+            Assert.Equal("old-key", Answer("new-key", change.PerformClick));
+            Assert.Equal("new-key", Stored("SyreTec", "Key"));
+            Assert.Equal("new-key", Sent());
+
+            Answer("", change.PerformClick);
+            Assert.Equal("new-key", Stored("SyreTec", "Key"));
+            Assert.False(mSent.TryTake(out _, 1000));
+        }
+
+        [Fact]
+        public void RunOnStartupTogglesRunValueAndCheckMark()
+        {
+            Registry.CurrentUser.OpenSubKey(mRun, true).SetValue("SyreTec", "SyreTec.exe");
+            ToolStripMenuItem startup = (ToolStripMenuItem)Menu(Start("startup-key"))[2];
+            Assert.True(startup.Checked);
+
+            startup.PerformClick();
+            Assert.Null(Stored(mRun, "SyreTec"));
+            Assert.False(startup.Checked);
+
+            startup.PerformClick();
+            Assert.Equal(Application.ExecutablePath, Stored(mRun, "SyreTec"));
+            Assert.True(startup.Checked);
+        }
+
+        [Fact]
+        public void ExitHidesTrayIconAndEndsRun()
+        {
+            TrackerAppContext context = Start("exit-key");
+
+            Timer watchdog = new Timer { Interval = 5000 };
+            watchdog.Tick += (sender, e) =>
+            {
+                watchdog.Stop();
+                context.ExitThread();
+            };
+            watchdog.Start();
+
+            During(() => Application.Run(context), Menu(context)[4].PerformClick);
+
+            Assert.True(watchdog.Enabled, "the run did not end");
+            watchdog.Dispose();
+            Assert.False(((NotifyIcon)Field(context, "mTrayIcon")).Visible);
+        }
     }
 }

@@ -129,7 +129,13 @@ namespace SyreTec
         [Fact]
         public void ForceUpdateSendsStoredKey()
         {
-            Menu(Start("force-key"))[0].PerformClick();
+            ToolStripItem force = Menu(Start("force-key"))[0];
+            IWebProxy tracker = WebRequest.DefaultWebProxy;
+
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", 1); // nothing listens there: the network is down
+            force.PerformClick();
+            WebRequest.DefaultWebProxy = tracker;
+            force.PerformClick();
 
             Assert.Equal("force-key", Sent());
         }

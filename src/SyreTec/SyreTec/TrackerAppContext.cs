@@ -101,7 +101,14 @@ namespace SyreTec
 
         private void SendUpdate()
         {
-            GetSiteContents("http://ip.tracker.example?key=" + mKey + "&pw=PASSWORD_PLACEHOLDER");
+            try
+            {
+                GetSiteContents("http://ip.tracker.example?key=" + mKey + "&pw=PASSWORD_PLACEHOLDER");
+            }
+            catch (System.Net.WebException)
+            {
+                // the network is down or the tracker refused: the next update tries again
+            }
         }
 
         private string GetSiteContents(string url)

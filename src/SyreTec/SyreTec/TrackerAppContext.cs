@@ -41,8 +41,7 @@ namespace SyreTec
             item.Click += new EventHandler(startup_Click);
             mMenu.Items.Add(item);
 
-            ToolStripSeparator seperator = new ToolStripSeparator();
-            mMenu.Items.Add(seperator);
+            mMenu.Items.Add(new ToolStripSeparator());
 
             item = new ToolStripMenuItem();
             item.Text = "Exit";
@@ -121,7 +120,6 @@ namespace SyreTec
             System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse();
 
             System.IO.Stream resStream = response.GetResponseStream();
-            string tempString = null;
             int count = 0;
 
             do
@@ -129,8 +127,7 @@ namespace SyreTec
                 count = resStream.Read(buf, 0, buf.Length);
                 if (count != 0)
                 {
-                    tempString = System.Text.Encoding.ASCII.GetString(buf, 0, count);
-                    sb.Append(tempString);
+                    sb.Append(System.Text.Encoding.ASCII.GetString(buf, 0, count));
                 }
             }
 

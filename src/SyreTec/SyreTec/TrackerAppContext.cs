@@ -158,7 +158,7 @@ namespace SyreTec
         private void SetStartup()
         {
             Microsoft.Win32.RegistryKey rkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-            rkey.SetValue("SyreTec", Application.ExecutablePath.ToString());
+            rkey.SetValue("SyreTec", Application.ExecutablePath);
         }
 
         private void RemoveStartup()
